@@ -28,3 +28,15 @@ public enum CardStatus
 
     Connected = 7
 }
+
+/// <summary>
+/// What ReadIdentification read from a card's EF_Identification.
+/// </summary>
+public sealed class Card
+{
+    public string CardUid { get; set; } = "";
+    public string? CardNumber { get; set; }
+    public DateTime? CardValidFrom { get; set; }
+    public DateTime? CardValidTo { get; set; }
+    public AtrStatus AtrStatus { get; set; }
+}
