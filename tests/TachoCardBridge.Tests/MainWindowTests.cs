@@ -1,0 +1,80 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input.Platform;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using TachoCardBridge.App;
+using TachoCardBridge.App.ViewModels;
+using TachoCardBridge.Protocol;
+using VirtualTachoCard;
+using static TachoCardBridge.Tests.VirtualReaders;
+
+[assembly: AvaloniaTestApplication(typeof(TachoCardBridge.Tests.MainWindowTests))]
+
+namespace TachoCardBridge.Tests;
+
+public class MainWindowTests
+{
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<App.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+
+    static async Task Until(Func<bool> condition)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > deadline) throw new TimeoutException();
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(100);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task The_window_shows_each_reader_copies_a_card_ID_and_sees_the_card_go()
+    {
+        WaitForCard(First, present: false);
+        var card = VirtualCard.Insert(FirstPort, Serial, "D000000012345601",
+            new DateTime(2024, 3, 1, 0, 0, 0, DateTimeKind.Utc), new DateTime(2029, 3, 1, 0, 0, 0, DateTimeKind.Utc));
+        var window = new MainWindow();
+        window.Show();
+        string?[] Texts() => window.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToArray();
+
+        await Until(() => Texts().Contains("D000000012345601"));
+        var texts = Texts();
+        Assert.Contains(First, texts);
+        Assert.Contains(Second, texts);
+        Assert.Contains("Connected", texts);
+        Assert.Contains("2024-03-01", texts);
+        Assert.Contains("2029-02-28", texts);
+
+        var copy = window.GetVisualDescendants().OfType<Button>().Single(b => b.IsVisible && b.Tag is string);
+        copy.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        string? copied = null;
+        await Until(() =>
+        {
+            window.Clipboard!.TryGetTextAsync().ContinueWith(t => copied = t.Result);
+            return copied == SerialId;
+        });
+
+        card.Dispose();
+        await Until(() => Texts().Count(t => t == "No card") == 2);
+        window.Close();
+    }
+
+    [Theory]
+    [InlineData(CardStatus.ConnectionIssue, true, "Connection issue", false)]
+    [InlineData(CardStatus.Connecting, true, "No card", false)]
+    [InlineData(CardStatus.Connected, true, "No card", false)]
+    [InlineData(CardStatus.InitializationFailed, false, "Initialization failed", false)]
+    [InlineData(CardStatus.NotRegistered, false, "Not registered", false)]
+    [InlineData(CardStatus.Connected, false, "Connected", true)]
+    public void CardRow_status_follows_the_slot(CardStatus state, bool empty, string text, bool authenticated)
+    {
+        var row = new CardRow(new CardSlot { State = state, IsEmpty = empty }, 1);
+        Assert.Equal(text, row.StatusText);
+        Assert.Equal(authenticated, row.IsAuthenticated);
+    }
+}
