@@ -152,7 +152,7 @@ public sealed class VirtualCard : IDisposable
     public void Dispose()
     {
         // Shutdown sends the close at once, even while Serve is still waiting to read.
-        try { _client.Client.Shutdown(SocketShutdown.Both); } catch (SocketException) { }
+        try { _client.Client?.Shutdown(SocketShutdown.Both); } catch (SocketException) { }
         _client.Close();
         Removed.Wait(TimeSpan.FromSeconds(5));
     }

@@ -36,7 +36,7 @@ public class MainWindowTests
     public async Task The_window_shows_each_reader_copies_a_card_ID_and_sees_the_card_go()
     {
         WaitForCard(First, present: false);
-        var card = VirtualCard.Insert(FirstPort, Serial, "D000000012345601",
+        using var card = VirtualCard.Insert(FirstPort, Serial, "D000000012345601",
             new DateTime(2024, 3, 1, 0, 0, 0, DateTimeKind.Utc), new DateTime(2029, 3, 1, 0, 0, 0, DateTimeKind.Utc));
         var window = new MainWindow();
         window.Show();
@@ -52,12 +52,8 @@ public class MainWindowTests
 
         var copy = window.GetVisualDescendants().OfType<Button>().Single(b => b.IsVisible && b.Tag is string);
         copy.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        string? copied = null;
-        await Until(() =>
-        {
-            window.Clipboard!.TryGetTextAsync().ContinueWith(t => copied = t.Result);
-            return copied == SerialId;
-        });
+        await Until(() => copy.Content is "Copied");
+        Assert.Equal(SerialId, await window.Clipboard!.TryGetTextAsync());
 
         card.Dispose();
         await Until(() => Texts().Count(t => t == "No card") == 2);
