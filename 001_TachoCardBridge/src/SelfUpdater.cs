@@ -99,7 +99,7 @@ public sealed class SelfUpdater : IDisposable
                         }
                     }
                 }
-                catch (OperationCanceledException) { throw; }
+                catch (OperationCanceledException) when (token.IsCancellationRequested) { throw; }
                 catch (Exception x)
                 {
                     // Any other failure, a bad signature included, is logged and the next check
