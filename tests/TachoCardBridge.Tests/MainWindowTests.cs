@@ -9,7 +9,6 @@ using Avalonia.VisualTree;
 using TachoCardBridge.App;
 using TachoCardBridge.App.ViewModels;
 using TachoCardBridge.Protocol;
-using VirtualTachoCard;
 using static TachoCardBridge.Tests.VirtualReaders;
 
 [assembly: AvaloniaTestApplication(typeof(TachoCardBridge.Tests.MainWindowTests))]
@@ -35,9 +34,7 @@ public class MainWindowTests
     [AvaloniaFact]
     public async Task The_window_shows_each_reader_copies_a_card_ID_and_sees_the_card_go()
     {
-        WaitForCard(First, present: false);
-        using var card = VirtualCard.Insert(FirstPort, Serial, "D000000012345601",
-            new DateTime(2024, 3, 1, 0, 0, 0, DateTimeKind.Utc), new DateTime(2029, 3, 1, 0, 0, 0, DateTimeKind.Utc));
+        using var card = Insert();
         var window = new MainWindow();
         window.Show();
         string?[] Texts() => window.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToArray();

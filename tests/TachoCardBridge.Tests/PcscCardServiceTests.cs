@@ -12,15 +12,6 @@ public class PcscCardServiceTests
 
     public PcscCardServiceTests() => _service = new PcscCardService(_log.Add);
 
-    static VirtualCard Insert(string serial = Serial, string? number = "D000000012345601")
-    {
-        WaitForCard(First, present: false);
-        var card = VirtualCard.Insert(FirstPort, serial, number,
-            new DateTime(2024, 3, 1, 0, 0, 0, DateTimeKind.Utc), new DateTime(2029, 3, 1, 0, 0, 0, DateTimeKind.Utc));
-        WaitForCard(First, present: true);
-        return card;
-    }
-
     [Fact]
     public void Scan_reads_each_reader_and_reuses_an_unchanged_card()
     {

@@ -1,4 +1,5 @@
 using PCSC;
+using VirtualTachoCard;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -14,6 +15,16 @@ static class VirtualReaders
 
     public const string Serial = "0102030405060708" + "3132333435363738" + "09" + "0A0B0C0D0E" + "0F10";
     public const string SerialId = "0102030405060708-3132333435363738-09-0A0B0C0D0E-0F10";
+
+    /// <summary>Puts a company card valid from 2024-03-01 until 2029-03-01 into the first reader.</summary>
+    public static VirtualCard Insert(string serial = Serial, string? number = "D000000012345601")
+    {
+        WaitForCard(First, present: false);
+        var card = VirtualCard.Insert(FirstPort, serial, number,
+            new DateTime(2024, 3, 1, 0, 0, 0, DateTimeKind.Utc), new DateTime(2029, 3, 1, 0, 0, 0, DateTimeKind.Utc));
+        WaitForCard(First, present: true);
+        return card;
+    }
 
     public static void WaitForCard(string reader, bool present)
     {
