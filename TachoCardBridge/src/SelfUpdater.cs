@@ -49,9 +49,9 @@ public sealed class SelfUpdater : IDisposable
         _current = Version.Parse(currentVersion);
         _cardBusy = cardBusy;
         _log = log;
-        var overrideUrl = Environment.GetEnvironmentVariable("VALVIDOR_CCA_UPDATE_URL");
-        _testOverride = !string.IsNullOrWhiteSpace(overrideUrl);
-        _manifestUrl = _testOverride ? overrideUrl! : DefaultManifestUrl;
+        var over = Environment.GetEnvironmentVariable("VALVIDOR_CCA_UPDATE_URL");
+        _testOverride = !string.IsNullOrWhiteSpace(over);
+        _manifestUrl = _testOverride ? over! : DefaultManifestUrl;
         _http = new HttpClient { Timeout = TimeSpan.FromMinutes(5) };
         _http.DefaultRequestHeaders.UserAgent.ParseAdd("ValvidorCardAuthenticator/" + currentVersion);
     }
@@ -59,7 +59,7 @@ public sealed class SelfUpdater : IDisposable
     /// <summary>True when this process runs on Windows, unpackaged, with auto-update not switched off.</summary>
     public static bool Supported =>
         OperatingSystem.IsWindows()
-        && !PackageIdentity.IsPackaged
+        && !TachoCardBridge.PackageIdentity.IsPackaged
         && Environment.GetEnvironmentVariable("VALVIDOR_CCA_NO_AUTOUPDATE") != "1";
 
     /// <summary>

@@ -20,14 +20,14 @@ public partial class MainWindow : Window
     {
         // The row template binds the full card ID to Tag, so an empty or missing tag leaves the
         // clipboard untouched.
-        if (sender is not Button { Tag: string cardId } || string.IsNullOrEmpty(cardId)) return;
+        if (sender is not Button { Tag: string generation } || string.IsNullOrEmpty(generation)) return;
         var clipboard = GetTopLevel(this)?.Clipboard;
         if (clipboard is null) return;
 
         var data = new DataTransfer();
-        data.Add(DataTransferItem.CreateText(cardId));
+        data.Add(DataTransferItem.CreateText(generation));
         await clipboard.SetDataAsync(data);
         // Shows "Copied" for 1200 ms, then restores the label.
-        if (sender is Button b) { b.Content = "Copied"; await Task.Delay(1200); b.Content = "Copy"; }
+        if (sender is Button b) { b.Content = "Copied"; await System.Threading.Tasks.Task.Delay(1200); b.Content = "Copy"; }
     }
 }

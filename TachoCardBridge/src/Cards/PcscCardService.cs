@@ -1,11 +1,12 @@
 using TachoCardBridge.Protocol;
+using Ctx = PCSC.IContextFactory;
 
 namespace TachoCardBridge.Cards;
 
 public sealed class PcscCardService
 {
     readonly Action<string> _log;
-    readonly PCSC.IContextFactory _contexts = PCSC.ContextFactory.Instance;
+    readonly Ctx _contexts = PCSC.ContextFactory.Instance;
 
     public PcscCardService(Action<string> log) => _log = log;
 
@@ -49,12 +50,12 @@ public sealed class PcscCardService
                         _log($"[pcsc] '{name}': card changed (insertions {previous.InsertionCount} -> "
                             + $"{status.CardChangeEventCnt}), reading it again");
 
-                    var (cardUid, cardAtr) = ReadCardIdentity(ctx, name);
+                    var (cardUid, icc) = ReadCardIdentity(ctx, name);
                     // When no UID can be read, the slot is added holding only its reader name.
                     if (cardUid.Length > 0)
                     {
                         slot.CardUid = cardUid;
-                        slot.Atr = cardAtr;
+                        slot.Atr = icc;
                         slot.IsEmpty = false;
                         slot.State = CardStatus.Connected;
                         slot.InsertionCount = status.CardChangeEventCnt;
@@ -185,7 +186,7 @@ public sealed class PcscCardService
         };
     }
 
-    (string CardUid, byte[] Atr) ReadCardIdentity(PCSC.ISCardContext ctx, string readerName)
+    (string CardUid, byte[] Icc) ReadCardIdentity(PCSC.ISCardContext ctx, string readerName)
     {
         // A failure while reading resets the card and retries once on a new connection. A second
         // failure propagates to the caller. A failure to connect at all returns an empty UID and a
