@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -54,6 +55,34 @@ public class MainWindowTests
 
         card.Dispose();
         await Until(() => Texts().Count(t => t == "No card") == 2);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task A_card_without_Tachograph_G2_is_read_once_and_a_stopped_service_empties_the_list()
+    {
+        var log = Path.Combine(FileLog.Folder, $"{DateTime.Now:yyyy-MM-dd}.log");
+        FileLog.Write("window test start");
+        var logStart = new FileInfo(log).Length;
+        using var card = Insert(number: null);
+        var window = new MainWindow();
+        window.Show();
+        string?[] Texts() => window.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible)
+            .Select(t => t.Text).ToArray();
+
+        await Until(() => Texts().Contains("Connected"));
+        var scansDone = DateTime.UtcNow.AddSeconds(5);
+        await Until(() => DateTime.UtcNow > scansDone);
+        using (var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+        {
+            reader.BaseStream.Seek(logStart, SeekOrigin.Begin);
+            Assert.Single(reader.ReadToEnd().Split('\n'), l => l.Contains($"identification '{First}'"));
+        }
+
+        Process.Start("pkill", ["-x", "pcscd"]).WaitForExit();
+        await Until(() => Texts().Contains("The smart-card service can't be reached.") && !Texts().Contains(First));
+        Process.Start("pcscd").WaitForExit();
+        await Until(() => Texts().Contains(First) && Texts().Contains(Second));
         window.Close();
     }
 
