@@ -32,16 +32,18 @@ public class MainWindowTests
         }
     }
 
+    static string?[] Texts(Window window) =>
+        window.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text).ToArray();
+
     [AvaloniaFact]
     public async Task The_window_shows_each_reader_copies_a_card_ID_and_sees_the_card_go()
     {
         using var card = Insert();
         var window = new MainWindow();
         window.Show();
-        string?[] Texts() => window.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToArray();
 
-        await Until(() => Texts().Contains("D000000012345601"));
-        var texts = Texts();
+        await Until(() => Texts(window).Contains("D000000012345601"));
+        var texts = Texts(window);
         Assert.Contains(First, texts);
         Assert.Contains(Second, texts);
         Assert.Contains("Connected", texts);
@@ -54,7 +56,7 @@ public class MainWindowTests
         Assert.Equal(SerialId, await window.Clipboard!.TryGetTextAsync());
 
         card.Dispose();
-        await Until(() => Texts().Count(t => t == "No card") == 2);
+        await Until(() => Texts(window).Count(t => t == "No card") == 2);
         window.Close();
     }
 
@@ -67,10 +69,8 @@ public class MainWindowTests
         using var card = Insert(number: null);
         var window = new MainWindow();
         window.Show();
-        string?[] Texts() => window.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible)
-            .Select(t => t.Text).ToArray();
 
-        await Until(() => Texts().Contains("Connected"));
+        await Until(() => Texts(window).Contains("Connected"));
         var scansDone = DateTime.UtcNow.AddSeconds(5);
         await Until(() => DateTime.UtcNow > scansDone);
         using (var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
@@ -80,9 +80,9 @@ public class MainWindowTests
         }
 
         Process.Start("pkill", ["-x", "pcscd"]).WaitForExit();
-        await Until(() => Texts().Contains("The smart-card service can't be reached.") && !Texts().Contains(First));
+        await Until(() => Texts(window).Contains("The smart-card service can't be reached.") && !Texts(window).Contains(First));
         Process.Start("pcscd").WaitForExit();
-        await Until(() => Texts().Contains(First) && Texts().Contains(Second));
+        await Until(() => Texts(window).Contains(First) && Texts(window).Contains(Second));
         window.Close();
     }
 
